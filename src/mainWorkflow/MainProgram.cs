@@ -89,6 +89,9 @@ namespace mainWorkflow
                     
                     #region procmoncleanup
                     
+                    // The kill is not finished when acroKill returns, and ExitCode throws until
+                    // the process has exited.
+                    acrobatprocess.exeProcess.WaitForExit();
                     Console.WriteLine(acrobatprocess.exeProcess.ExitCode);
 
                     utilityfunctions.log_textbox_exposewrap("Exiting Procmon...");

@@ -200,18 +200,23 @@ namespace utils
         /// </summary>
         public static void log_textbox_exposewrap(string update_log)
         {
-            // This is a single shared slot that the UI callback reads when it runs. Two quick
-            // calls can therefore show the second message twice.
+            // This is a single shared slot that the UI callback reads when it runs. Invoke waits
+            // for the callback, so the next message cannot overwrite it before it is shown.
             log_textbox = update_log;
-            MainCaller.mainCaller.BeginInvoke(new MethodInvoker(MainCaller.mainCaller.txt_log_exposed));
+            MainCaller.mainCaller.Invoke(new MethodInvoker(MainCaller.mainCaller.txt_log_exposed));
         }
 
         public static void button_done_exposed_workflow()
         {
         }
 
+        /// <summary>
+        /// Fill the progress bar and ask the UI thread to show it.
+        /// </summary>
         public static void maxProgressValue()
         {
+            progressValue = MainCaller.mainCaller.progress_bar.Maximum;
+            MainCaller.mainCaller.BeginInvoke(new MethodInvoker(MainCaller.mainCaller.progress_bar_exposed));
         }
 
         /// <summary>
@@ -253,11 +258,11 @@ namespace utils
                     {
                         try
                         {
-                            if (tempFile.ToString().ToLower().EndsWith(extension))
+                            if (tempFile.Name.ToLower().EndsWith(extension))
                             {
                                 // tempDirPath already ends with a separator, so this adds a second
                                 // one, which Windows accepts.
-                                fileList.Push(tempDirPath + "\\" + tempFile.ToString());
+                                fileList.Push(tempDirPath + "\\" + tempFile.Name);
                             }
                         }
                         catch (Exception extensionException)
