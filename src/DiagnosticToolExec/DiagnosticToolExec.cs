@@ -386,7 +386,8 @@ namespace DiagnosticToolExec
                 bool Childflag, flag;
                 // Once the process has exited, GetProcessById throws ArgumentException. The outer
                 // catch logs it and aborts the monitor thread, which ends monitoring.
-                // Mono gives the full path of the executable here, so only its file name is compared.
+                // Under Mono this can be the full path of the executable, so only its file name is
+                // compared.
                 string procName = Path.GetFileName(Process.GetProcessById((int)acro_pid).ProcessName);
                 if (procName.ToLower() != "acrord32" && procName.ToLower() != "acrobat")
                 {

@@ -258,7 +258,7 @@ namespace utils
                     {
                         try
                         {
-                            if (tempFile.Name.ToLower().EndsWith(extension))
+                            if (tempFile.ToString().ToLower().EndsWith(extension))
                             {
                                 // tempDirPath already ends with a separator, so this adds a second
                                 // one, which Windows accepts.

@@ -9,7 +9,7 @@ using Microsoft.Win32;
 using SpikeUI_Main;
 using utils;
 using Xunit;
-using DiagnosticToolExec;
+using static DiagnosticToolExec.DiagnosticToolExec;
 
 // The workflow keeps its state in static fields, so the tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -25,6 +25,26 @@ namespace AcroMon.Tests
         static readonly string systemPath = Environment.GetEnvironmentVariable("PATH");
         const string AppPaths = @"HKEY_LOCAL_MACHINE\Software\Microsoft\Windows\CurrentVersion\App Paths\";
         const string Privileged = @"Software\Adobe\Acrobat Reader\DC\Privileged";
+        static readonly BlockingCollection<string[]> startWords = new BlockingCollection<string[]>();
+
+        /// <summary>
+        /// All windows open on one thread: Mono's WinForms posts a BackgroundWorker's completion to
+        /// the first thread that opened one.
+        /// </summary>
+        static AcroMonTests()
+        {
+            Thread uiThread = new Thread(() =>
+            {
+                foreach (string[] words in startWords.GetConsumingEnumerable())
+                {
+                    typeof(MainCaller).Assembly.EntryPoint.Invoke(null, new object[] { words });
+                }
+            });
+            uiThread.SetApartmentState(ApartmentState.STA);
+            uiThread.IsBackground = true;
+            uiThread.Start();
+        }
+
         public AcroMonTests()
         {
             // procmon.exe, Amon.pmc and conf.conf are looked up in the working folder.
@@ -100,32 +120,13 @@ namespace AcroMon.Tests
         }
 
         /// <summary>
-        /// Open the window through the program's start, as AcroMon.exe does with these words. All
-        /// windows open on one thread: Mono's WinForms posts a BackgroundWorker's completion to the
-        /// first thread that opened one.
+        /// Open the window through the program's start, as AcroMon.exe does with these words.
         /// </summary>
         static MainCaller StartWindow(params string[] words)
         {
-            MainCaller.mainCaller = null;
             startWords.Add(words);
             WaitFor(() => MainCaller.mainCaller != null && MainCaller.mainCaller.IsHandleCreated);
             return MainCaller.mainCaller;
-        }
-
-        static readonly BlockingCollection<string[]> startWords = new BlockingCollection<string[]>();
-
-        static AcroMonTests()
-        {
-            Thread uiThread = new Thread(() =>
-            {
-                foreach (string[] words in startWords.GetConsumingEnumerable())
-                {
-                    typeof(MainCaller).Assembly.EntryPoint.Invoke(null, new object[] { words });
-                }
-            });
-            uiThread.SetApartmentState(ApartmentState.STA);
-            uiThread.IsBackground = true;
-            uiThread.Start();
         }
 
         static T OnUi<T>(Func<T> read)
@@ -302,7 +303,7 @@ namespace AcroMon.Tests
         public void ProcMon_CopiesRunsAndKillsProcessMonitor()
         {
             utilityfunctions.parameterizeArgs("procmon");
-            DiagnosticToolExec.DiagnosticToolExec.ProcMon procmon = new DiagnosticToolExec.DiagnosticToolExec.ProcMon();
+            ProcMon procmon = new ProcMon();
             Assert.True(procmon.ProcmonDownload());
             Assert.True(File.Exists(utilityfunctions.tempDirPath + "procmon.exe"));
             Assert.True(procmon.ProcmonRun());
@@ -322,13 +323,13 @@ namespace AcroMon.Tests
             Environment.SetEnvironmentVariable("PATH", binDir + ":" + systemPath);
             utilityfunctions.parameterizeArgs("reginfo full");
             utilityfunctions.versionInfo();
-            DiagnosticToolExec.DiagnosticToolExec.Acrobat viewer = new DiagnosticToolExec.DiagnosticToolExec.Acrobat();
+            Acrobat viewer = new Acrobat();
             int pid = viewer.acroRun("acrord32");
             try
             {
                 int child = 0;
                 WaitFor(() => (child = utilityfunctions.iterateChildren(pid)[0]) != 0, 10);
-                new DiagnosticToolExec.DiagnosticToolExec.ProcInfo().dumpMonitor(pid);
+                new ProcInfo().dumpMonitor(pid);
                 foreach (int dumped in new[] { pid, child })
                 {
                     string dump = utilityfunctions.tempDirPath + dumped + ".dmp";
@@ -348,7 +349,7 @@ namespace AcroMon.Tests
         public void AcroKill_EndsTheViewersWholeTree()
         {
             Environment.SetEnvironmentVariable("PATH", binDir + ":" + systemPath);
-            DiagnosticToolExec.DiagnosticToolExec.Acrobat viewer = new DiagnosticToolExec.DiagnosticToolExec.Acrobat();
+            Acrobat viewer = new Acrobat();
             int pid = viewer.acroRun("acrord32");
             Assert.NotEqual(-1, pid);
             int child = 0;
