@@ -94,7 +94,7 @@ namespace System.Management
         }
 
         /// <summary>
-        /// The running processes, read from /proc/PID/stat ("pid (comm) state ppid ...").
+        /// The running processes with their parents, read from /proc/PID/stat ("pid (comm) state ppid ...").
         /// </summary>
         private static IEnumerable<ManagementObject> Processes()
         {
@@ -118,7 +118,6 @@ namespace System.Management
                 int nameEnd = stat.LastIndexOf(')');
                 ManagementObject process = new ManagementObject();
                 process["ProcessID"] = (uint)pid;
-                process["Name"] = stat.Substring(stat.IndexOf('(') + 1, nameEnd - stat.IndexOf('(') - 1);
                 process["ParentProcessID"] = uint.Parse(stat.Substring(nameEnd + 2).Split(' ')[1]);
                 yield return process;
             }
