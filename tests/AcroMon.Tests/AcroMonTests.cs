@@ -125,9 +125,9 @@ namespace AcroMon.Tests
         static MainCaller StartWindow(params string[] words)
         {
             startWords.Add(words);
-            // Mono marks the handle created before it records the window's thread, and until then
+            // Mono records the window's thread only after it has created the handle, and until then
             // Invoke runs the call on the caller's thread.
-            WaitFor(() => MainCaller.mainCaller != null && MainCaller.mainCaller.IsHandleCreated && MainCaller.mainCaller.InvokeRequired);
+            WaitFor(() => MainCaller.mainCaller != null && MainCaller.mainCaller.InvokeRequired);
             return MainCaller.mainCaller;
         }
 
