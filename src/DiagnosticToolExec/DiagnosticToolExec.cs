@@ -79,8 +79,12 @@ namespace DiagnosticToolExec
                     {
                         System.IO.File.Copy("Amon.pmc", utilityfunctions.tempDirPath + @"\Amon.pmc", true);
                     }
-                    // The local executable is copied only when the temp directory has none. In
-                    // every other case the user is asked whether to download.
+                    // An executable already in the temp directory is used. Else the local one is
+                    // copied, and without one the user is asked whether to download.
+                    if (System.IO.File.Exists(utilityfunctions.tempDirPath + @"\procmon.exe"))
+                    {
+                        return true;
+                    }
                     if (System.IO.File.Exists("procmon.exe") && !System.IO.File.Exists(utilityfunctions.tempDirPath + @"\procmon.exe"))
                     {
                         
@@ -227,7 +231,7 @@ namespace DiagnosticToolExec
                     string acroversion = (utilityfunctions.acroversion ?? "").Replace("\"", "");
                     // With acroversion "DC", the arguments name the key HKCU\Software\Adobe\Adobe
                     // Acrobat\DC and then the regInfo.reg path.
-                    regProcess.Arguments = "export" + " \" HKCU\\Software\\Adobe\\Adobe Acrobat\\"+acroversion+"\" "+ "   \"" + regPath + "\"  /y ";
+                    regProcess.Arguments = "export" + " \"HKCU\\Software\\Adobe\\Adobe Acrobat\\"+acroversion+"\" "+ "   \"" + regPath + "\"  /y ";
                     Console.WriteLine(regProcess.Arguments.ToString());
                     regProcess.FileName = "reg.exe";
                     regProcess.UseShellExecute = false;
@@ -259,7 +263,15 @@ namespace DiagnosticToolExec
 
             public bool ProcdumpKill()
             {
-                utilityfunctions.proccessicide(exeProcess.Id);
+                try
+                {
+                    utilityfunctions.proccessicide(exeProcess.Id);
+                }
+                catch (InvalidOperationException)
+                {
+                    // Dumps run through the native call, so no procdump process was started.
+                    Console.WriteLine("Procdump did not initialize");
+                }
                 return true;
             }
 
@@ -343,9 +355,9 @@ namespace DiagnosticToolExec
         {
             try
             {
-                // This loops until the thread is aborted, by dumpMonitor on an error or by the
-                // main workflow. A ThreadAbortException caught below is raised again at the end of
-                // the catch block regardless.
+                // This loops until the launched process has exited, or the thread is aborted, by
+                // dumpMonitor on an error or by the main workflow. A ThreadAbortException caught
+                // below is raised again at the end of the catch block regardless.
                 while (true)
                 {
                     dumpMonitor(acro_pid);
@@ -385,20 +397,21 @@ namespace DiagnosticToolExec
 
                 bool Childflag, flag;
                 // Once the process has exited, GetProcessById throws ArgumentException. The outer
-                // catch logs it and aborts the monitor thread, which ends monitoring.
+                // catch logs it and passes it on: for the launched process dumpWhile then ends
+                // monitoring, and for a child the walk over its parent's children goes on.
                 // Under Mono this can be the full path of the executable, so only its file name is
                 // compared.
                 string procName = Path.GetFileName(Process.GetProcessById((int)acro_pid).ProcessName);
                 if (procName.ToLower() != "acrord32" && procName.ToLower() != "acrobat")
                 {
                     // In browser mode, a process not named acrord32, acrobat or iexplore is marked
-                    // handled before the check below. It is never dumped, but its children are
-                    // still walked.
+                    // handled before the check below, on every pass. It is never dumped, but its
+                    // children are still walked.
                     if (utilityfunctions.browser)
                     {
                         if (procName.ToLower() != "iexplore")
                         {
-                            pid_status.Add((int)acro_pid, true);
+                            pid_status[(int)acro_pid] = true;
                         }
                     }
                 }
@@ -435,8 +448,15 @@ namespace DiagnosticToolExec
                         pid_status.TryGetValue(childpid, out Childflag);
                         if (childpid != 0 && Childflag==false)
                         {
-                            // The recursion goes as deep as the process tree.
-                            dumpMonitor(childpid);
+                            try
+                            {
+                                // The recursion goes as deep as the process tree.
+                                dumpMonitor(childpid);
+                            }
+                            catch (ArgumentException)
+                            {
+                                // The child exited before it was looked up, which is logged.
+                            }
                         }
                         else
                         {
@@ -455,6 +475,10 @@ namespace DiagnosticToolExec
             catch (Exception monitorex2)
             {
                 Console.WriteLine(monitorex2.ToString());
+                if (monitorex2 is ArgumentException)
+                {
+                    throw;
+                }
                 Thread.CurrentThread.Abort();
             }
         }

@@ -60,14 +60,15 @@ namespace SystemInfo
                         else if (installException is IOException)
                         {
                             Console.WriteLine("something went bad with file creation, Please check whether the filepath you attempt to write is accessible and writeable");
-                            // Only a file error clears the flag here. A null name or an unknown
-                            // error leaves the value from the last good row.
+                            // A file error or an unknown error clears the flag. A null name
+                            // leaves the value from the last good row.
                             returnInfo = false;
                         }
                         else
                         {
-                            Console.WriteLine(installException.InnerException); 
+                            Console.WriteLine(installException); 
                             Console.WriteLine("Unknown exception, the call for system info might fail");
+                            returnInfo = false;
                         }
                     }
                 }
@@ -131,7 +132,7 @@ namespace SystemInfo
                          }
                          else
                          {
-                             Console.WriteLine(installException.InnerException); 
+                             Console.WriteLine(installException); 
                              Console.WriteLine("Unknown exception, the call for system info might fail");
                              returnInfo = false;
                          }

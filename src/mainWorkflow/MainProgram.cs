@@ -20,8 +20,8 @@ namespace mainWorkflow
             {
                 // The flag is reset so a second run waits for the user again.
                 utilityfunctions.killAcrobat = false;
-                // This must run before overrides. It removes the earlier .conf copy, which a
-                // non-overwriting copy would otherwise keep.
+                // This runs before overrides, which copies conf.conf again after the earlier copy
+                // is removed.
                 utilityfunctions.cleanUp();
                 utilityfunctions.overrides();
                 // The arguments must be parsed before SystemInfo is constructed, because its

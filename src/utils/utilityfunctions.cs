@@ -79,10 +79,8 @@ namespace utils
                 // directory.
                 if (System.IO.File.Exists("conf.conf"))
                 {
-                    // Without the overwrite flag, Copy throws when a copy already exists. The
-                    // catch logs it, and the older copy in the temp directory is read below.
-                    // cleanUp deletes .conf files first for this reason.
-                    System.IO.File.Copy("conf.conf", confFilePath);
+                    // The copy overwrites an older one, so an edited file is read below.
+                    System.IO.File.Copy("conf.conf", confFilePath, true);
                 }
                 else
                 {
@@ -96,31 +94,43 @@ namespace utils
             if (System.IO.File.Exists(confFilePath))
             {
                 Console.WriteLine("File Found");
-                // The temp copy is read, not the original.
-                using (XmlReader confReader = XmlReader.Create(confFilePath))
+                // Each read starts without overrides, so a missing element leaves its field null.
+                overriderdr = null;
+                overrideacrobat = null;
+                try
                 {
-                    while (confReader.Read())
+                    // The temp copy is read, not the original.
+                    using (XmlReader confReader = XmlReader.Create(confFilePath))
                     {
-                        if (confReader.IsStartElement())
+                        while (confReader.Read())
                         {
-                            switch (confReader.Name)
+                            if (confReader.IsStartElement())
                             {
-                                case "reader":
-                                    // For <reader>11.0</reader>, this Read moves onto the text
-                                    // node, so Value is "11.0" after trimming.
-                                    confReader.Read();
-                                    overriderdr = confReader.Value.Trim();
-                                    break;
-                                case "acrobat":
-                                    confReader.Read();
-                                    overrideacrobat = confReader.Value.Trim();
-                                    break;
+                                switch (confReader.Name)
+                                {
+                                    case "reader":
+                                        // For <reader>11.0</reader>, this Read moves onto the text
+                                        // node, so Value is "11.0" after trimming.
+                                        confReader.Read();
+                                        overriderdr = confReader.Value.Trim();
+                                        break;
+                                    case "acrobat":
+                                        confReader.Read();
+                                        overrideacrobat = confReader.Value.Trim();
+                                        break;
+                                }
                             }
                         }
                     }
                 }
-                // This returns true whenever the temp copy exists, whichever elements it held. A
-                // missing element leaves its override field unchanged.
+                catch (XmlException confException)
+                {
+                    // A malformed file is logged and counts as no configuration.
+                    Console.WriteLine(confException.ToString());
+                    return false;
+                }
+                // This returns true whenever the temp copy could be read, whichever elements it
+                // held.
                 return true;
             }
             return false;
@@ -404,11 +414,12 @@ namespace utils
            }
            
             
-           // A present configuration file replaces both versions, even when detection found one.
+           // A present configuration file replaces each version that it names, even when
+           // detection found one.
            if (overrides())
             {
-                utilityfunctions.acroversion = overrideacrobat;
-                utilityfunctions.rdrversion = overriderdr;    
+                utilityfunctions.acroversion = overrideacrobat ?? utilityfunctions.acroversion;
+                utilityfunctions.rdrversion = overriderdr ?? utilityfunctions.rdrversion;    
             }
 
             

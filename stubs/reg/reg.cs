@@ -18,7 +18,7 @@ namespace reg
                 Console.WriteLine("ERROR: Invalid syntax.");
                 return 1;
             }
-            string keyName = args[1].Trim();
+            string keyName = args[1];
             int slash = keyName.IndexOf('\\');
             RegistryKey root = RootKey(slash < 0 ? keyName : keyName.Substring(0, slash));
             RegistryKey key = root == null ? null : slash < 0 ? root : root.OpenSubKey(keyName.Substring(slash + 1));

@@ -224,6 +224,20 @@ namespace AcroMon.Tests
                 Assert.True(File.Exists(utilityfunctions.tempDirPath + "conf.conf"));
                 Assert.Equal("11.0", utilityfunctions.rdrversion);
                 Assert.Equal("Beta", utilityfunctions.acroversion);
+
+                // A later run's file that names one version leaves the other as detected.
+                utilityfunctions.cleanUp();
+                File.WriteAllText("conf.conf", "<conf><acrobat>10.0</acrobat></conf>");
+                utilityfunctions.versionInfo();
+                Assert.Equal("DC", utilityfunctions.rdrversion);
+                Assert.Equal("10.0", utilityfunctions.acroversion);
+
+                // A malformed file replaces nothing.
+                utilityfunctions.cleanUp();
+                File.WriteAllText("conf.conf", "<conf><reader>11.0</reader>");
+                utilityfunctions.versionInfo();
+                Assert.Equal("DC", utilityfunctions.rdrversion);
+                Assert.Equal("DC", utilityfunctions.acroversion);
             }
             finally
             {
@@ -344,6 +358,51 @@ namespace AcroMon.Tests
             finally
             {
                 viewer.acroKill();
+            }
+        }
+
+        /// <summary>
+        /// Start a shell command and watch its tree on a thread, as the workflow watches the viewer.
+        /// </summary>
+        static Process Watch(string command)
+        {
+            Process shell = Process.Start("sh", "-c \"" + command + "\"");
+            Thread monitorThread = new Thread(new ParameterizedThreadStart(new ProcInfo().dumpWhile));
+            monitorThread.IsBackground = true;
+            monitorThread.Start(shell.Id);
+            return shell;
+        }
+
+        [Fact]
+        public void DumpWhile_GoesOnWhenAChildEndsBeforeItIsLookedUp()
+        {
+            // The second child ends while the first is dumped; the last starts after that.
+            Process shell = Watch("sleep 30 & sleep 1 & sleep 2.5; sleep 30 & wait");
+            try
+            {
+                WaitFor(() => utilityfunctions.iterateChildren(shell.Id).All(pid => Dumped().Contains(pid)), 15);
+            }
+            finally
+            {
+                utilityfunctions.proccessicide(shell.Id);
+            }
+        }
+
+        [Fact]
+        public void DumpWhile_BrowserMode_WatchesTheTreeOfAnotherBrowser()
+        {
+            Environment.SetEnvironmentVariable("PATH", binDir + ":" + systemPath);
+            utilityfunctions.parameterizeArgs("browser");
+            // Another browser that starts Internet Explorer a second later: only that is dumped.
+            Process shell = Watch("sleep 1; iexplore.exe & wait");
+            try
+            {
+                WaitFor(() => Dumped().Length == 2, 15);
+                Assert.DoesNotContain(shell.Id, Dumped());
+            }
+            finally
+            {
+                utilityfunctions.proccessicide(shell.Id);
             }
         }
 
