@@ -85,7 +85,7 @@ namespace DiagnosticToolExec
                     {
                         return true;
                     }
-                    if (System.IO.File.Exists("procmon.exe") && !System.IO.File.Exists(utilityfunctions.tempDirPath + @"\procmon.exe"))
+                    if (System.IO.File.Exists("procmon.exe"))
                     {
                         
 
