@@ -232,7 +232,7 @@ namespace DiagnosticToolExec
                     // With acroversion "DC", the arguments name the key HKCU\Software\Adobe\Adobe
                     // Acrobat\DC and then the regInfo.reg path.
                     regProcess.Arguments = "export" + " \"HKCU\\Software\\Adobe\\Adobe Acrobat\\"+acroversion+"\" "+ "   \"" + regPath + "\"  /y ";
-                    Console.WriteLine(regProcess.Arguments.ToString());
+                    Console.WriteLine(regProcess.Arguments);
                     regProcess.FileName = "reg.exe";
                     regProcess.UseShellExecute = false;
                     regProcess.WindowStyle = ProcessWindowStyle.Hidden;
@@ -309,7 +309,7 @@ namespace DiagnosticToolExec
             {
                 // The dump file is named after the PID, so PID 4120 gives %TEMP%\AcroMon\4120.dmp.
                 // A later dump of the same PID targets the same file.
-                String Path = utilityfunctions.tempDirPath + (int)executingPid + ".dmp"; ;
+                String Path = utilityfunctions.tempDirPath + (int)executingPid + ".dmp";
                 try
                 {
 

@@ -37,7 +37,7 @@ namespace SystemInfo
            string FileDir = utilityfunctions.tempDirPath + "installLog.csv";
              // The file is deleted and then opened in append mode, so each run starts from an
              // empty file rather than adding to the last one.
-             utilityfunctions.delExistingFile(FileDir.ToString());
+             utilityfunctions.delExistingFile(FileDir);
             StreamWriter FileContent = new StreamWriter(FileDir, true);
              utilityfunctions.log_textbox_exposewrap("List of installed software collected...");
              
@@ -93,7 +93,7 @@ namespace SystemInfo
          	    string FileDir = utilityfunctions.tempDirPath + "computerInfoLog.csv";
               SelectQuery sQuery = new SelectQuery("Win32_OperatingSystem");
              ManagementObjectSearcher mgmtObjSearcher = new ManagementObjectSearcher(sQuery);
-             utilityfunctions.delExistingFile(FileDir.ToString());
+             utilityfunctions.delExistingFile(FileDir);
              StreamWriter FileContent = new StreamWriter(FileDir, true);
 
                 foreach (ManagementObject process in mgmtObjSearcher.Get())
@@ -106,7 +106,7 @@ namespace SystemInfo
                          // one named SerialNumber, whatever its casing.
                          foreach (PropertyData pc in process.Properties)
                          {
-                             if(pc.Name.ToString().ToLower()!="serialnumber")
+                             if(pc.Name.ToLower()!="serialnumber")
                              {
                              // A null Value concatenates as an empty string, so the row still
                              // appears with nothing after the comma.
