@@ -159,8 +159,6 @@ namespace DiagnosticToolExec
                         //iterate through the procmon processes child processes,
                         //we consider this as ready when the procmon process has atleast one child process.
 
-                        bool procmonStarted;
-
                         //wait for Child Process id 
                         for (int iterator = 0; iterator < 10; iterator++)
                         {
@@ -173,9 +171,7 @@ namespace DiagnosticToolExec
 						
 
                         // Reported as started whether or not a child was seen during the wait.
-                        procmonStarted = true;
-
-                        return procmonStarted;
+                        return true;
                    }		
                     catch (Exception procmonExecexc)
                     {
@@ -284,13 +280,12 @@ namespace DiagnosticToolExec
             public bool ProcDumpRun(int executingPid)
             {
                 
-                int pid = executingPid;
                 // A background thread does not keep the application alive after the main thread
                 // ends.
                 Thread Procdumpthread = new Thread(new ParameterizedThreadStart(ProcDump_Thread));
                 Procdumpthread.IsBackground = true;
-                Procdumpthread.Start(pid);
-                Procdumpthread.Name = pid.ToString() + "thread_ProcdumpThread";
+                Procdumpthread.Start(executingPid);
+                Procdumpthread.Name = executingPid.ToString() + "thread_ProcdumpThread";
 
                 return true;
             }
