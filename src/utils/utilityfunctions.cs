@@ -45,7 +45,7 @@ namespace utils
     public static string acroversion;
     public static string acroprod;
     /// <summary>
-    /// Paths are pushed here by fileListInCurrentWD, and the shown code never clears the stack, so
+    /// Paths are pushed here by fileListInTempDir, and nothing clears the stack, so
     /// entries accumulate across calls.
     /// </summary>
     public static System.Collections.Stack fileList;
@@ -234,7 +234,7 @@ namespace utils
         /// </summary>
         public static void cleanUp()
         {
-            Stack oldFiles = fileListInCurrentWD();
+            Stack oldFiles = fileListInTempDir();
             // A file that cannot be deleted is logged and skipped, and the rest are still tried.
             foreach (string oldFile in oldFiles)
             {
@@ -252,7 +252,7 @@ namespace utils
         /// <summary>
         /// Collect the files in the temp directory that were created by the tool.
         /// </summary>
-        public static Stack fileListInCurrentWD()
+        public static Stack fileListInTempDir()
         {
             try
             {
