@@ -437,9 +437,9 @@ namespace utils
                 readerPath = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software").OpenSubKey("Microsoft").OpenSubKey("Windows").OpenSubKey("CurrentVersion").OpenSubKey("App Paths").OpenSubKey("AcroRd32.exe").GetValue("").ToString();
                 readerStatus = true;
             }
-            catch (Exception readerBrokerException)
+            catch (Exception readerPathException)
             {
-                Console.WriteLine(readerBrokerException.ToString());
+                Console.WriteLine(readerPathException.ToString());
                 readerStatus = false;
             }
             try
@@ -466,11 +466,11 @@ namespace utils
              {
 
                  
-                 string tempPath;
+                 string privilegedKeyPath;
                  // With rdrversion "DC", this opens Software\Adobe\Acrobat Reader\DC\Privileged
                  // under HKCU.
-                 tempPath = "Software\\Adobe\\Acrobat Reader\\"+rdrversion+"\\Privileged";
-                 RegistryKey chckBrokerkey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(tempPath, true);
+                 privilegedKeyPath = "Software\\Adobe\\Acrobat Reader\\"+rdrversion+"\\Privileged";
+                 RegistryKey chckBrokerkey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(privilegedKeyPath, true);
                  // When the value is absent, DeleteValue throws, and the restore below is skipped
                  // through the catch.
                  chckBrokerkey.DeleteValue("tBrokerLogfilePath");
@@ -482,9 +482,9 @@ namespace utils
                  }
 
              }
-             catch (Exception installException)
+             catch (Exception brokerLogException)
              {
-                 Console.WriteLine(installException.ToString());
+                 Console.WriteLine(brokerLogException.ToString());
              }
          }
 
@@ -497,9 +497,9 @@ namespace utils
             {
                 // Detection runs again so the key path uses the current version and any override.
                 versionInfo();
-                string tempPath;
-                tempPath = "Software\\Adobe\\Acrobat Reader\\"+rdrversion+"\\Privileged";
-                RegistryKey chckBrokerkey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(tempPath, true);
+                string privilegedKeyPath;
+                privilegedKeyPath = "Software\\Adobe\\Acrobat Reader\\"+rdrversion+"\\Privileged";
+                RegistryKey chckBrokerkey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(privilegedKeyPath, true);
                 String userBrokerFilePath = tempDirPath + "AdbeReaderBroker.log";
                 if (chckBrokerkey.GetValue("tBrokerLogfilePath") == null)
                 {
@@ -513,9 +513,9 @@ namespace utils
                 chckBrokerkey.SetValue("tBrokerLogfilePath", userBrokerFilePath, RegistryValueKind.String);
 
             }
-            catch (Exception installException)
+            catch (Exception brokerLogException)
             {
-                Console.WriteLine(installException.ToString());
+                Console.WriteLine(brokerLogException.ToString());
             }
 
         }
@@ -541,9 +541,9 @@ namespace utils
                 }
                 
             }
-            catch (Exception children)
+            catch (Exception childrenException)
             {
-                Console.WriteLine(children.ToString());
+                Console.WriteLine(childrenException.ToString());
 
             }
             // When there are no children, or the WMI query fails, the result is {0} and never
