@@ -34,21 +34,21 @@ namespace SystemInfo
              utilityfunctions.log_textbox_exposewrap("Getting list of installed software, this may take some time...");
              SelectQuery sQuery = new SelectQuery("Win32_Product");
              ManagementObjectSearcher mgmtObjSearcher = new ManagementObjectSearcher(sQuery);
-           string FileDir = utilityfunctions.tempDirPath + "installLog.csv";
+           string FilePath = utilityfunctions.tempDirPath + "installLog.csv";
              // The file is deleted and then opened in append mode, so each run starts from an
              // empty file rather than adding to the last one.
-             utilityfunctions.delExistingFile(FileDir);
-            StreamWriter FileContent = new StreamWriter(FileDir, true);
+             utilityfunctions.delExistingFile(FilePath);
+            StreamWriter FileContent = new StreamWriter(FilePath, true);
              utilityfunctions.log_textbox_exposewrap("List of installed software collected...");
              
-                foreach (ManagementObject process in mgmtObjSearcher.Get())
+                foreach (ManagementObject product in mgmtObjSearcher.Get())
                 {
                     try
                     {
                         // Each row has the form "name    ,      version". A product with a null
                         // name or version throws NullReferenceException, and that product is left
                         // out while the loop goes on.
-                        FileContent.WriteLine(process["name"].ToString() + "    ,      " + process["version"].ToString());
+                        FileContent.WriteLine(product["name"].ToString() + "    ,      " + product["version"].ToString());
                         returnInfo = true;
                     }
                     catch(Exception installException)
@@ -90,13 +90,13 @@ namespace SystemInfo
         try
             {
              
-         	    string FileDir = utilityfunctions.tempDirPath + "computerInfoLog.csv";
+         	    string FilePath = utilityfunctions.tempDirPath + "computerInfoLog.csv";
               SelectQuery sQuery = new SelectQuery("Win32_OperatingSystem");
              ManagementObjectSearcher mgmtObjSearcher = new ManagementObjectSearcher(sQuery);
-             utilityfunctions.delExistingFile(FileDir);
-             StreamWriter FileContent = new StreamWriter(FileDir, true);
+             utilityfunctions.delExistingFile(FilePath);
+             StreamWriter FileContent = new StreamWriter(FilePath, true);
 
-                foreach (ManagementObject process in mgmtObjSearcher.Get())
+                foreach (ManagementObject operatingSystem in mgmtObjSearcher.Get())
                  {
                      try
                      {
@@ -104,7 +104,7 @@ namespace SystemInfo
 
                          // Every property of each operating system object is written, except the
                          // one named SerialNumber, whatever its casing.
-                         foreach (PropertyData pc in process.Properties)
+                         foreach (PropertyData pc in operatingSystem.Properties)
                          {
                              if(pc.Name.ToLower()!="serialnumber")
                              {
@@ -116,23 +116,23 @@ namespace SystemInfo
                          returnInfo = true;
                      }
             
-                     catch (Exception installException)
+                     catch (Exception computerInfoException)
                      {
-                         if (installException is NullReferenceException)
+                         if (computerInfoException is NullReferenceException)
                          {
                              // In this pass a NullReferenceException still counts as success,
                              // unlike the other errors below.
                              returnInfo = true;
                              Console.WriteLine("null pointer detected");
                          }
-                         else if (installException is IOException)
+                         else if (computerInfoException is IOException)
                          {
                              Console.WriteLine("something went bad with file creation, Please check whether the filepath you attempt to write is accessible and writeable");
                              returnInfo = false;
                          }
                          else
                          {
-                             Console.WriteLine(installException); 
+                             Console.WriteLine(computerInfoException); 
                              Console.WriteLine("Unknown exception, the call for system info might fail");
                              returnInfo = false;
                          }
