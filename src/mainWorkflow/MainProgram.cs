@@ -52,7 +52,7 @@ namespace mainWorkflow
                 utilityfunctions.versionInfo();
                 utilityfunctions.log_textbox_exposewrap("Get list of Installed Applications...");
                 utilityfunctions.log_textbox_exposewrap("Process Monitor launched, enabling broker logs...");
-                #region brokenlog
+                #region brokerlog
                 utilityfunctions.brokerLogEnable();
                 #endregion
                 int pid = -1;
